@@ -29,9 +29,11 @@ internal static class Votes
 
     private static void OnValues(ulong id)
     {
-        // Only the host's state counts; anything else in its place is not a vote.
+        // Only the host's state counts; anything else in its place is not a vote. The host has
+        // applied its own already.
         if (ModCore.ModCore.Players.Find(id)?.IsHost == true &&
-            VoteState.Read(ModCore.ModCore.Lobby.PlayerValues.Get(id, StateKey)) is { } state)
+            VoteState.Read(ModCore.ModCore.Lobby.PlayerValues.Get(id, StateKey)) is { } state &&
+            state.Write() != Current?.Write())
             Apply(state);
         if (Current != null && Current.Voters.Contains(id))
             BallotsChanged?.Invoke();

@@ -185,6 +185,7 @@ public class JobTests
         Assert.Contains("tooltip \"DE Revive: the vote and the wheel\"", o);
         Assert.Contains("window \"DE Revive\"", o);
         Assert.Contains("DE Shall", o);
+        Directory.Delete(dir, true);
     }
 
     [Fact]
