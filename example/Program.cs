@@ -33,7 +33,7 @@ internal static class Program
             try { Do(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
             catch (Exception x) when (x is ArgumentException or FormatException or IndexOutOfRangeException or InvalidOperationException or NullReferenceException)
             {
-                Console.WriteLine("? " + (x is NullReferenceException ? "join a player first" : x.Message));
+                Console.WriteLine("? " + (x is NullReferenceException ? "nothing to act on yet: join players, then start a match" : x.Message));
             }
         }
     }

@@ -11,7 +11,7 @@ using MelsaNex.ModCore;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object : Il2CppObjectBase
     {
