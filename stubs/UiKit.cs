@@ -204,7 +204,7 @@ namespace MelsaNex.UiKit.Custom
             return Add(new UiImage(box, texture));
         }
 
-        /// <summary>A line between widgets.</summary>
+        /// <summary>A line between widgets: drawn by a screen, which there is none of here.</summary>
         public void Separator(int thickness) { }
 
         public UiContainer Row(Action<UiContainer> build)
