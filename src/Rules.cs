@@ -45,12 +45,9 @@ internal static class Rules
         _seconds = ModCore.ModCore.Lobby.Rules.Number("revive.seconds", "Voting time (s)", 60, 20, 120, 10,
             "How long the other players have to vote.", visible);
         // the three chances always sum to at most 100 (the host's edit is adjusted, clients are adjusted by the host)
-        foreach (LobbyRule<int> rule in new[] { _full, _noCulture, _fresh })
-        {
-            LobbyRule<int> r = rule;
-            // Each rule hands itself over, so its own edit is the one cut back.
+        // Each rule hands itself over, so its own edit is the one cut back.
+        foreach (LobbyRule<int> r in new[] { _full, _noCulture, _fresh })
             r.Changed += _ => KeepSum(r);
-        }
         // A general lobby change has no single source, so the fixed order below is used.
         ModCore.ModCore.Lobby.Changed += () => KeepSum(null);
         LobbyGroup group = ModCore.ModCore.Lobby.Groups.Get("revive", "Revive", 500);
@@ -79,8 +76,7 @@ internal static class Rules
         try
         {
             // take the overflow back from the one that just changed, otherwise from fresh, without culture, then full
-            foreach (LobbyRule<int> r in (System.Collections.Generic.IEnumerable<LobbyRule<int>>)
-                     (changed != null ? new[] { changed } : new[] { _fresh, _noCulture, _full }))
+            foreach (LobbyRule<int> r in changed != null ? new[] { changed } : new[] { _fresh, _noCulture, _full })
             {
                 // Never takes a rule below 0. A TrySet that fails leaves over unchanged for the
                 // next rule.
