@@ -41,9 +41,8 @@ internal sealed class VoteState
         if (part.Length < 8) return null;
         VoteState s = new VoteState();
         if (!int.TryParse(part[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out s.Seq)) return null;
-        int stage;
         // Only stages 0 to 3 are accepted.
-        if (!int.TryParse(part[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out stage) ||
+        if (!int.TryParse(part[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int stage) ||
             stage < 0 || stage > 3) return null;
         s.Stage = (Stage)stage;
         // From here on a field that fails to parse does not reject the vote; TryParse leaves it 0.
@@ -52,13 +51,10 @@ internal sealed class VoteState
         int.TryParse(part[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out s.Seconds);
         // An empty voters field gives an empty list.
         foreach (string id in part[5].Split(',', StringSplitOptions.RemoveEmptyEntries))
-        {
-            ulong v;
-            if (ulong.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out v)) s.Voters.Add(v);
-        }
+            if (ulong.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out ulong v)) s.Voters.Add(v);
         int.TryParse(part[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out s.Yes);
         int.TryParse(part[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out s.No);
-        if (s.Face >= 20) s.Face = -1; // a face number from a future version: show the plain spin
+        if (s.Face >= Faces.Count) s.Face = -1; // a face number from a future version: show the plain spin
         return s;
     }
 }
