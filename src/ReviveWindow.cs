@@ -285,7 +285,7 @@ internal static class ReviveWindow
             // Someone who cannot vote sees their recorded ballot, or the text for the dead player,
             // or the watcher text.
             _question.Value = !voting ? ""
-                : !canVote ? !ballot.GetValueOrDefault(true) && ballot == false ? Tx.T("window.votedNo") :
+                : !canVote ? ballot == false ? Tx.T("window.votedNo") :
                              ballot == true ? Tx.T("window.votedYes") : meLost ? Tx.T("window.you") : Tx.T("window.watch")
                 : Tx.T("window.question", name);
         }
