@@ -155,7 +155,7 @@ internal static class ReviveWindow
             WheelArt.AddIcons(Picture(), Faces.All, o => IconOf(o, ModCore.ModCore.Players.Find(s.Dead)), 19f);
         }
         // The one-second redraw runs only while voting, for the countdown.
-        Clock.EverySecond(s.Stage == Stage.Vote ? (Action)Redraw : null);
+        Clock.EverySecond(s.Stage == Stage.Vote ? Redraw : null);
         Redraw();
     }
 
