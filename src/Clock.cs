@@ -76,19 +76,19 @@ internal static class Clock
         {
             // Due jobs are run after, not inside, the walk: one scheduled
             // by a job waits for its own time.
-            var again = new List<Action>();
+            var due = new List<Action>();
             _nextDue = float.MaxValue;
             // Walking backwards lets RemoveAt leave the unvisited entries in place; Insert(0)
             // keeps due jobs in the order they were added.
             for (int i = Jobs.Count - 1; i >= 0; i--)
                 if (Jobs[i].due <= now)
                 {
-                    again.Insert(0, Jobs[i].what);
+                    due.Insert(0, Jobs[i].what);
                     Jobs.RemoveAt(i);
                 }
                 else if (Jobs[i].due < _nextDue)
                     _nextDue = Jobs[i].due;
-            foreach (var w in again)
+            foreach (var w in due)
                 try { w(); }
                 catch (Exception x) { Plugin.Once("clock", "revive (later): " + x); }
         }
