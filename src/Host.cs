@@ -325,14 +325,13 @@ internal static class Host
         // Only a return is kept; it is carried out at the start of the next setup phase.
         if (got != Outcome.Out)
             Comeback[v.Dead] = got;
-        ulong dead = v.Dead;
         // The result line and the next vote wait for the wheel to finish.
         Clock.At(SpinSeconds, () =>
         {
             Post(got == Outcome.Out ? "log.result.out"
                 : got == Outcome.Full ? "log.result.full"
                 : got == Outcome.NoCulture ? "log.result.noculture"
-                : "log.result.fresh", ModCore.ModCore.Players.Find(dead));
+                : "log.result.fresh", ModCore.ModCore.Players.Find(v.Dead));
             Done();
         });
     }
