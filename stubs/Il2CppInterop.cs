@@ -44,7 +44,7 @@ namespace Il2CppInterop.Runtime
     public static class IL2CPP
     {
         /// <summary>Object header, bounds and length: four words before the first element.</summary>
-        private static readonly int Header = 4 * IntPtr.Size;
+        internal static readonly int Header = 4 * IntPtr.Size;
 
         /// <summary>
         /// The first word is the array's class in the game; here it holds the element size, which is
@@ -69,8 +69,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
     public class Il2CppArrayBase<T> : Il2CppObjectBase where T : unmanaged
     {
-        private static readonly int Header = 4 * IntPtr.Size;
-
         public unsafe Il2CppArrayBase(int length) : base(IL2CPP.NewArray(sizeof(T), length)) { }
 
         public int Length => IL2CPP.Length(Pointer);
@@ -84,7 +82,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private unsafe T* At(int index)
         {
             if ((uint)index >= (uint)Length) throw new IndexOutOfRangeException();
-            return (T*)(Pointer + Header) + index;
+            return (T*)(Pointer + IL2CPP.Header) + index;
         }
     }
 }
